@@ -55,9 +55,10 @@ internal sealed class TreeKind
     {
         var kind = new TreeKind { Index = index, Prefab = prefab, Name = prefab.name, PrefabScale = prefab.transform.localScale };
         kind._lodGroup = prefab.GetComponent<LODGroup>();
-        // The terrain rotates only trees with a LODGroup, and draws those, which get no billboard of
-        // its making, only to its billboard distance.
-        kind.ApplyRotation = kind.MeshOnly = kind._lodGroup;
+        // The terrain rotates only trees with a LODGroup; the others get no billboard from it here
+        // and are drawn only to its billboard distance.
+        kind.ApplyRotation = kind._lodGroup;
+        kind.MeshOnly = !kind.ApplyRotation;
 
         // The last LOD is what the game shows farthest away; without a LODGroup every mesh
         // renderer is drawn.

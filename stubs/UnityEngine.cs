@@ -371,9 +371,11 @@ public static class Graphics
 {
     private static int _frame = -1;
 
+    private static int _calls, _instances;
+
     // What was asked to be drawn in the current frame (Time.frameCount).
-    public static int DrawCalls { get; private set; }
-    public static int DrawnInstances { get; private set; }
+    public static int DrawCalls => _frame == Time.frameCount ? _calls : 0;
+    public static int DrawnInstances => _frame == Time.frameCount ? _instances : 0;
 
     public static void RenderMeshInstanced(RenderParams rparams, Mesh mesh, int submeshIndex, Matrix4x4[] instanceData,
                                            int instanceCount = -1, int startInstance = 0)
@@ -385,10 +387,10 @@ public static class Graphics
         if (_frame != Time.frameCount)
         {
             _frame = Time.frameCount;
-            DrawCalls = DrawnInstances = 0;
+            _calls = _instances = 0;
         }
-        DrawCalls++;
-        DrawnInstances += instanceCount;
+        _calls++;
+        _instances += instanceCount;
     }
 
     public static void Blit(Texture source, RenderTexture dest)
