@@ -76,11 +76,15 @@ public class JobTests
         var scene = World.Scene(s =>
         {
             s.GpuInstancer = false;
+            s.Managers.Add(new ManagerSpec { Name = "M", Prototypes = new[] { "Pine" } });
             s.Terrains[0].Prototypes = new[] { "Pine", "Bush" };
             s.Terrains[0].Trees = new TreeSet { Count = 6000, Prototypes = new[] { 0, 1 } };
         });
         using var host = new Host(scene);
         host.Set("SimpleTreeCap", "500");
+        // With tree managers about, GPU Instancer gets 25 s to start.
+        host.Frames(1440);
+        Assert.Equal("Waiting for the game's tree renderer", host.Status("Status"));
         Assert.True(host.RunUntil(() => World.Live(host)));
         host.Frames(10);
         Assert.Equal("Running (simple renderer only)", host.Status("Status"));

@@ -299,12 +299,14 @@ public class RuleTests
     }
 
     [Fact]
-    public void Upload_StaysWithinTheBudgetAndShowsAGroupOnlyWhenWhole()
+    public void Upload_StaysWithinTheBudgetShowsAGroupOnlyWhenWholeAndFollowsItsTerrain()
     {
         var scene = World.Scene(s => s.Terrains[0].Trees.Count = 200000);
         using var host = new Host(scene);
         host.Set("UploadBudgetMb", "1");
         Assert.True(host.RunUntil(() => host.Status("Uploading") != null));
+        // Moved while uploading: the groups still to come get the whole offset once they are in.
+        host.Terrain("A").transform.position = new Vector3(100f, 0f, 0f);
         var left = new List<double>();
         while (host.Status("Uploading") is string row)
         {
@@ -315,5 +317,6 @@ public class RuleTests
         Assert.True(left.Count >= 10, $"uploaded in {left.Count} frames");
         Assert.All(left.Zip(left.Skip(1), (a, b) => a - b), sent => Assert.InRange(sent, 0.0, 1.15));
         Assert.All(World.Groups(host), g => Assert.Equal(g.Matrices.Length, g.InstanceCount));
+        Assert.All(World.Groups(host).SelectMany(g => g.Matrices), m => Assert.InRange(m.m03, 100f, 4100f));
     }
 }
