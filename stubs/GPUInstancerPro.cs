@@ -81,7 +81,6 @@ public class GPUICameraData
 // One registered renderer as the rendering system holds it.
 public sealed class GPUIRendererData
 {
-    public UnityEngine.Object Owner;
     public GPUIPrototype Prototype;
     public Matrix4x4[] Matrices = new Matrix4x4[0];
     public int InstanceCount;
@@ -131,7 +130,7 @@ public static class GPUICoreAPI
             return false;
         var system = GPUIRenderingSystem.Instance;
         renderKey = system.NextKey++;
-        system.Renderers[renderKey] = new GPUIRendererData { Owner = owner, Prototype = prototype };
+        system.Renderers[renderKey] = new GPUIRendererData { Prototype = prototype };
         return true;
     }
 

@@ -24,7 +24,6 @@ public struct NativeArray<T> : IDisposable where T : struct
     public static int Live => _live;
 
     public bool IsCreated => _data != null;
-    public int Length => _data.Length;
 
     public T this[int index]
     {

@@ -78,10 +78,7 @@ public class Object
         Live.OfType<T>().ToArray();
 }
 
-public class ScriptableObject : Object
-{
-    public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
-}
+public class ScriptableObject : Object { }
 
 public sealed class GameObject : Object
 {
@@ -125,8 +122,6 @@ public class Component : Object
     public T GetComponent<T>() => gameObject.GetComponent<T>();
 
     public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-
-    public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
 
     // Unity calls a behaviour's message methods whatever their access.
     internal static void Call(object target, string message) =>
