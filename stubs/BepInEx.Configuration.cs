@@ -21,28 +21,18 @@ public sealed class ConfigFile
 
 public sealed class ConfigDefinition
 {
-    public ConfigDefinition(string section, string key)
-    {
-        Section = section;
-        Key = key;
-    }
+    public ConfigDefinition(string section, string key) => Key = key;
 
-    public string Section { get; }
     public string Key { get; }
 }
 
 public sealed class ConfigDescription
 {
-    public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
-    {
-        Description = description;
+    // The text and the tags (Gravy's menu reads the "gravy:" ones) aren't read here.
+    public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags) =>
         AcceptableValues = acceptableValues;
-        Tags = tags ?? new object[0];
-    }
 
-    public string Description { get; }
     public AcceptableValueBase AcceptableValues { get; }
-    public object[] Tags { get; }
 }
 
 public abstract class AcceptableValueBase

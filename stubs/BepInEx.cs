@@ -11,16 +11,9 @@ using UnityEngine;
 [AttributeUsage(AttributeTargets.Class)]
 public sealed class BepInPlugin : Attribute
 {
-    public BepInPlugin(string GUID, string Name, string Version)
-    {
-        this.GUID = GUID;
-        this.Name = Name;
-        this.Version = Version;
-    }
+    public BepInPlugin(string GUID, string Name, string Version) => this.Name = Name;
 
-    public string GUID { get; }
     public string Name { get; }
-    public string Version { get; }
 }
 
 public abstract class BaseUnityPlugin : MonoBehaviour

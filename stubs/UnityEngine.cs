@@ -427,8 +427,6 @@ public struct Vector2
     public float sqrMagnitude => x * x + y * y;
 
     public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-
-    public override string ToString() => $"({x:F2}, {y:F2})";
 }
 
 public struct Vector3
@@ -571,11 +569,7 @@ public class Renderer : Component
 {
     public Material[] sharedMaterials { get; set; } = new Material[0];
 
-    public Material sharedMaterial
-    {
-        get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null;
-        set => sharedMaterials = new[] { value };
-    }
+    public Material sharedMaterial => sharedMaterials.Length > 0 ? sharedMaterials[0] : null;
 }
 
 public sealed class MeshRenderer : Renderer { }
