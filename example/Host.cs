@@ -106,9 +106,8 @@ public sealed class Host : IDisposable
                 if (b.isActiveAndEnabled) Send(b, "Update");
             foreach (var b in behaviours)
                 if (b.isActiveAndEnabled) Send(b, "LateUpdate");
-            var camera = Camera.main;
-            if (GPUIRenderingSystem.IsActive && camera)
-                GPUIRenderingSystem.Instance.CullCamera(camera);
+            if (GPUIRenderingSystem.IsActive && Camera.main)
+                GPUIRenderingSystem.Instance.CullCamera();
             // A frame takes time; the plug-in's worker thread builds meanwhile.
             Thread.Sleep(1);
         }

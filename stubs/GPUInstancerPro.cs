@@ -71,12 +71,8 @@ public class GPUIPrototype
     }
 }
 
-public class GPUICameraData
-{
-    public GPUICameraData(Camera camera) => ActiveCamera = camera;
-
-    public Camera ActiveCamera { get; }
-}
+// What the pre-cull callbacks are handed; the plug-in reads nothing of it.
+public class GPUICameraData { }
 
 // One registered renderer as the rendering system holds it.
 public sealed class GPUIRendererData
@@ -99,10 +95,10 @@ public class GPUIRenderingSystem : MonoBehaviour
 
     private void Awake() => Instance = this;
 
-    // Runs the pre-cull callbacks before the camera is culled.
-    public void CullCamera(Camera camera)
+    // Runs the pre-cull callbacks before a camera is culled.
+    public void CullCamera()
     {
-        foreach (var callback in PreCull.ToArray()) callback(new GPUICameraData(camera));
+        foreach (var callback in PreCull.ToArray()) callback(new GPUICameraData());
     }
 
     public static void AddMaterialPropertyOverride(int renderKey, int nameID, object value, int lodIndex, int rendererIndex, bool persistent) =>
