@@ -675,6 +675,8 @@ internal sealed class FarForest
             {
                 Plugin.Log.LogWarning($"Terrain '{entry.Name}': building its far trees failed: {build.Error}");
                 build.FreeData();
+                // Nothing refers to this build any more, so its token object goes with its data.
+                if (build.Token) { Later.Destroy(build.Token); build.Token = null; }
                 // BuiltSig already equals the current signature, so a failed terrain is not queued
                 // again until its trees change.
                 entry.Pending = null;

@@ -223,11 +223,13 @@ public class RuleTests
         host.ReplaceTrees("A", new TreeSet { Count = 3000, Seed = 5 });
         Assert.True(host.RunUntil(() => World.Field(forest, "_building") != null));
         var build = (TreeBuild)World.Field(forest, "_building");
+        var token = build.Token;
         SpinWait.SpinUntil(() => build.Ready);
         // As if the worker had thrown.
         build.Error = "test failure";
         host.Frames(300);
         Assert.Single(host.Lines, l => l.EndsWith("Terrain 'A': building its far trees failed: test failure"));
+        Assert.False(token, "the failed build's token object is still alive");
         Assert.Equal(keys, host.Renderers.Keys);
         host.ReplaceTrees("A", new TreeSet { Count = 2000, Seed = 6 });
         Assert.True(host.RunUntil(() => World.Live(host) && !host.Renderers.Keys.Intersect(keys).Any()));
