@@ -425,7 +425,7 @@ internal sealed class FarForest
                     catch (Exception ex) { Plugin.WarnOnce("hide", "Couldn't hide an old GPU group: " + ex.Message); }
         // The retired build is freed two frames on, when FinishRetired sees its frame reached. Its
         // instance count is already 0, so it stops being drawn at once.
-        _retired.Add(new KeyValuePair<int, TreeBuild>(Time.frameCount + 2, build));
+        _retired.Add(new KeyValuePair<int, TreeBuild>(Time.frameCount + Later.Frames, build));
         _simple.MarkDirty();
     }
 
@@ -1028,7 +1028,7 @@ internal sealed class FarForest
         float density = Mathf.Clamp(Plugin.FarDensity.Value, 0.01f, 1f);
         // bands whose share lies within the far density reach the far distance; the others
         // end earlier, so the density falls off toward it
-        float x = (band + 0.5f) / 8f;
+        float x = (band + 0.5f) / TreeBuild.Bands;
         float maxD = x <= density || density >= 0.999f
             ? _far
             : start + (_far - start) * (1f - x) / (1f - density);
@@ -1106,26 +1106,26 @@ internal sealed class FarForest
         var kind = _kinds.FirstOrDefault(k => k.Mode == KindMode.Gpu);
         if (kind == null) return 0;
         int total = 0;
-        var w = new Vector2[8];
+        var w = new Vector2[TreeBuild.Bands];
         foreach (var entry in _entries.Values)
         {
             var build = entry.Active;
             if (build == null || !entry.Terrain || build.GpuTrees == 0) continue;
-            for (int j = 0; j < 8; j++) w[j] = Window(kind, entry.HandoffKey, j);
+            for (int band = 0; band < TreeBuild.Bands; band++) w[band] = Window(kind, entry.HandoffKey, band);
             var pos = entry.Terrain.transform.position;
-            // 16 × 16 cells across the terrain. CellCounts holds band × 256 + row × 16 + column,
-            // where rows run along z and columns along x.
-            float cellW = build.Size.x / 16f, cellH = build.Size.z / 16f;
-            for (int a = 0; a < 16; a++)
+            // Grid × Grid cells across the terrain, indexed as in TreeBuild: gz runs along z and gx
+            // along x.
+            float cellW = build.Size.x / TreeBuild.Grid, cellH = build.Size.z / TreeBuild.Grid;
+            for (int gz = 0; gz < TreeBuild.Grid; gz++)
             {
-                for (int b = 0; b < 16; b++)
+                for (int gx = 0; gx < TreeBuild.Grid; gx++)
                 {
-                    var center = pos + new Vector3((b + 0.5f) * cellW, 0f, (a + 0.5f) * cellH);
+                    var center = pos + new Vector3((gx + 0.5f) * cellW, 0f, (gz + 0.5f) * cellH);
                     center.y = camPos.y; // only horizontal distance
                     float d = (center - camPos).magnitude;
-                    for (int j = 0; j < 8; j++)
-                        if (d >= w[j].x && d <= w[j].y)
-                            total += build.CellCounts[(j * 16 + a) * 16 + b];
+                    for (int band = 0; band < TreeBuild.Bands; band++)
+                        if (d >= w[band].x && d <= w[band].y)
+                            total += build.CellCounts[(band * TreeBuild.Grid + gz) * TreeBuild.Grid + gx];
                 }
             }
         }
@@ -1223,7 +1223,7 @@ internal sealed class FarForest
             foreach (var h in _handoffs.Values)
                 if (kind.Mode == KindMode.Gpu)
                 {
-                    var bands = Enumerable.Range(0, 8).Select(j => Window(kind, h.Key, j)).Select(w => w.x >= Culled ? "off" : $"{w.x / 1000f:0.0}-{w.y / 1000f:0.0}");
+                    var bands = Enumerable.Range(0, TreeBuild.Bands).Select(band => Window(kind, h.Key, band)).Select(w => w.x >= Culled ? "off" : $"{w.x / 1000f:0.0}-{w.y / 1000f:0.0}");
                     log.LogInfo($"   on '{h.Key}': bands (km) " + string.Join(" ", bands));
                 }
         }
