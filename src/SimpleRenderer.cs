@@ -41,7 +41,7 @@ internal sealed class SimpleRenderer
         _capScale = 1f;
     }
 
-    // source lists the built terrains with their simple-tree data and band.
+    // source lists the built terrains with their simple-tree data and hand-off key.
     public void Update(
         Camera camera,
         Func<IEnumerable<(Terrain, TreeBuild, string)>> source,
@@ -79,7 +79,7 @@ internal sealed class SimpleRenderer
     // density.
     private void Refresh(
         Vector3 eye,
-        IEnumerable<(Terrain Terrain, TreeBuild Build, string Band)> entries,
+        IEnumerable<(Terrain, TreeBuild, string)> entries,
         List<TreeKind> kinds,
         Func<TreeKind, string, float> start,
         float far,
@@ -106,11 +106,8 @@ internal sealed class SimpleRenderer
         // refresh thins all of them proportionally instead of filling the cap with
         // whichever come first.
         int total = 0, kept = 0;
-        foreach (var e in entries)
+        foreach (var (terrain, build, handoffKey) in entries)
         {
-            var terrain = e.Terrain;
-            var build = e.Build;
-            var band = e.Band;
             if (terrain == null || build == null || build.Cancelled || build.Simple.Length == 0)
             {
                 continue;
@@ -130,18 +127,18 @@ internal sealed class SimpleRenderer
                     continue;
                 }
 
-                // An infinite start means the kind isn't drawn in this band.
-                float fromKm = start(kind, band);
-                if (float.IsInfinity(fromKm) || fromKm >= far)
+                // An infinite start means the kind isn't drawn on this hand-off.
+                float near = start(kind, handoffKey);
+                if (float.IsInfinity(near) || near >= far)
                 {
                     continue;
                 }
 
                 // At least 1, so the thinning fraction never divides by zero when the start is
                 // just short of far.
-                float span = Mathf.Max(1f, far - fromKm);
+                float span = Mathf.Max(1f, far - near);
                 // Squared distances let trees outside the ring be rejected without a square root.
-                float fromSqr = fromKm * fromKm, farSqr = far * far;
+                float nearSqr = near * near, farSqr = far * far;
                 for (int i = 0; i < set.Count; i++)
                 {
                     var p = set.Position[i];
@@ -149,7 +146,7 @@ internal sealed class SimpleRenderer
                     float dy = origin.y + p.y - eye.y;
                     float dz = origin.z + p.z - eye.z;
                     float sqr = dx * dx + dy * dy + dz * dz;
-                    if (sqr < fromSqr || sqr > farSqr)
+                    if (sqr < nearSqr || sqr > farSqr)
                     {
                         continue;
                     }
@@ -157,7 +154,7 @@ internal sealed class SimpleRenderer
                     // Example with density 0.35: keep is 1 at the start, 0.675 halfway, and 0.35
                     // at far. The rank is stable per tree, so the same trees stay drawn as the
                     // camera moves.
-                    float keep = 1f - (1f - density) * Mathf.Clamp01((Mathf.Sqrt(sqr) - fromKm) / span);
+                    float keep = 1f - (1f - density) * Mathf.Clamp01((Mathf.Sqrt(sqr) - near) / span);
                     float rank = set.Rank[i];
                     if (rank >= keep)
                     {
@@ -211,7 +208,7 @@ internal sealed class SimpleRenderer
             // shrunk, so refreshes stop allocating once they are large enough.
             if (part.Visible.Length <= n)
             {
-                System.Array.Resize(ref part.Visible, Math.Max(256, part.Visible.Length * 2));
+                Array.Resize(ref part.Visible, Math.Max(256, part.Visible.Length * 2));
             }
 
             // The part's own offset is applied in the tree's local space, after the tree matrix.
