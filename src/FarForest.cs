@@ -50,7 +50,7 @@ internal sealed class FarForest
         public int SigProtos;
         public string SigKey;                   // distinguishes where the trees come from
         public float SigSince;
-        public string Tag;
+        public string SeenSig;                  // the signature at the last scan; SigSince is when it changed
         public string BuiltSig;
         public string HandoffKey;
         public TreeBuild Active;
@@ -471,11 +471,11 @@ internal sealed class FarForest
             if (entry.Skip) continue;
 
             ReadSignature(entry);
-            var tag = entry.Signature;
+            var sig = entry.Signature;
             // Any change of the signature restarts the StableTime wait.
-            if (entry.Tag != tag)
+            if (entry.SeenSig != sig)
             {
-                entry.Tag = tag;
+                entry.SeenSig = sig;
                 entry.SigSince = now;
             }
             // The far trees already built are kept while GPU Instancer is still loading.
@@ -497,7 +497,7 @@ internal sealed class FarForest
             // A rebuild is queued only when the trees differ from the last build, have stayed
             // unchanged for StableTime and no build for this terrain is queued or pending. A
             // terrain therefore has at most one build in flight.
-            if (entry.BuiltSig != tag && now - entry.SigSince >= StableTime
+            if (entry.BuiltSig != sig && now - entry.SigSince >= StableTime
                 && !entry.Queued && entry.Pending == null)
             {
                 entry.Queued = true;
@@ -714,10 +714,10 @@ internal sealed class FarForest
         }
         else return;
 
-        // Tag is set too, so the next scan sees no change and the stability timer doesn't restart
-        // because of this build.
+        // SeenSig is set too, so the next scan sees no change and the stability timer doesn't
+        // restart because of this build.
         entry.BuiltSig = entry.Signature;
-        entry.Tag = entry.BuiltSig;
+        entry.SeenSig = entry.BuiltSig;
         // the game's trees that this island's far trees continue from
         entry.HandoffKey = entry.SigKey;
         EnsureHandoff(entry);
@@ -1061,12 +1061,12 @@ internal sealed class FarForest
             {
                 // where the kind's own LODs stop drawing; terrain trees use the kind's own
                 // LOD bias adjustment
-                float k = h.Gpu
+                float cull = h.Gpu
                     ? kind.CullDistance(QualitySettings.lodBias, fov)
                     : kind.CullDistance(QualitySettings.lodBias / Mathf.Max(0.01f, kind.LodBiasAdjust), fov);
                 // The far trees take over where the game's trees end or the kind's own LODs stop,
                 // whichever is nearer.
-                float start = Mathf.Min(h.Distance, k);
+                float start = Mathf.Min(h.Distance, cull);
                 // the terrain draws tree types without a billboard only up to its billboard distance
                 if (!h.Gpu && kind.MeshOnly && !float.IsInfinity(h.Billboard))
                     start = Mathf.Min(start, h.Billboard * 0.95f);
