@@ -92,7 +92,7 @@ internal sealed class TreeBuild
         h = (h ^ (int)((uint)h >> 12)) * unchecked((int)0x297A2D39);
         // The low 24 bits divided by 2^24 are exact in a float and always below 1; for example
         // 0xFFFFFF gives 16777215/16777216.
-        return (uint)((h ^ (int)((uint)h >> 15)) & 0xFFFFFF) / 16777216f;
+        return ((h ^ (int)((uint)h >> 15)) & 0xFFFFFF) / 16777216f;
     }
 
     // Sorts the trees into bands and simple sets and builds their matrices. Touches no
