@@ -1184,9 +1184,9 @@ internal sealed class FarForest
         rows.Add(("Hand-off", value));
         // Marked when the camera's far clip, not the setting, limits the far distance.
         rows.Add(("Far distance", $"{_far / 1000f:0.0} km" + (_farClip * 0.98f < Plugin.FarDistanceKm.Value * 1000f ? " (camera's far clip)" : "")));
-        int gpuTerrains = _entries.Values.Count(e => e.Active != null && (e.Active.GpuTrees > 0 || e.Active.SimpleTrees > 0));
+        int withFarTrees = _entries.Values.Count(e => e.Active != null && (e.Active.GpuTrees > 0 || e.Active.SimpleTrees > 0));
         int busy = _entries.Values.Count(e => e.Pending != null || e.Queued);
-        rows.Add(("Terrains", $"{gpuTerrains} with far trees of {_entries.Count} loaded" + (busy > 0 ? $", {busy} being built" : "")));
+        rows.Add(("Terrains", $"{withFarTrees} with far trees of {_entries.Count} loaded" + (busy > 0 ? $", {busy} being built" : "")));
         long total = _entries.Values.Where(e => e.Active != null).Sum(e => e.Active.UploadedTrees);
         int kindsGpu = _kinds.Count(k => k.Mode == KindMode.Gpu), kindsSimple = _kinds.Count(k => k.Mode == KindMode.Simple);
         rows.Add(("Far trees on GPU", $"{total:N0} ({kindsGpu} tree type(s))"));
